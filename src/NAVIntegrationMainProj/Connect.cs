@@ -80,7 +80,9 @@ namespace MelbeTix
             {
                 if (CmdName == _addInInstance.ProgID + "." + SENDTONAV_COMMAND_NAME)
                 {
-                    StatusOption = vsCommandStatus.vsCommandStatusEnabled | vsCommandStatus.vsCommandStatusSupported;
+                    StatusOption = new NAVIntegrator((VersionControlExt)_applicationObject.GetObject("Microsoft.VisualStudio.TeamFoundation.VersionControl.VersionControlExt")).ShowSendtoNAVMenu()
+                        ? vsCommandStatus.vsCommandStatusEnabled | vsCommandStatus.vsCommandStatusSupported
+                        : vsCommandStatus.vsCommandStatusInvisible | vsCommandStatus.vsCommandStatusSupported;
                 }
 
                 if (CmdName == _addInInstance.ProgID + "." + GETFROMNAV_COMMAND_NAME)
