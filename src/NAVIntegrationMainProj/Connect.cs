@@ -55,8 +55,8 @@ namespace MelbeTix
             CommandBarControl cbcSendToNAVitem = null;
             CommandBarControl cbcGetFromNAVitem = null;
 
-            AddNewMenuItem(Connect.GETFROMNAV_COMMAND_NAME, "Get from NAV", cmdSendToNAV, cbcSendToNAVitem, 59);
-            AddNewMenuItem(Connect.SENDTONAV_COMMAND_NAME, "Send to NAV", cmdGetFromNAV, cbcGetFromNAVitem, 25);
+            AddNewMenuItem(Connect.GETFROMNAV_COMMAND_NAME, "Get from NAV", cmdGetFromNAV, cbcGetFromNAVitem, 59);
+            AddNewMenuItem(Connect.SENDTONAV_COMMAND_NAME, "Send to NAV", cmdSendToNAV, cbcSendToNAVitem, 25);
 
 		}
 
