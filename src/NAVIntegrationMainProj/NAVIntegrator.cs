@@ -86,7 +86,7 @@ namespace MelbeTix
                     ItemSet items = vcserver.GetItems(item.SourceServerPath + @"\*.txt");
                     foreach (Item fileitem in items.Items)
                     {
-                        SendOneFileToNav(log, vcexplorer.Workspace.GetLocalItemForServerItem(fileitem.ServerItem).ToString());
+                        SendOneFileToNav(log, vcexplorer.Workspace.GetLocalItemForServerItem(fileitem.ServerItem));
                     }
                 }
                 else
@@ -107,7 +107,7 @@ namespace MelbeTix
             if (log.logError.Count == 0)
             {
                 MessageBox.Show(string.Format("{0} objects were exported to NAV successfully.",
-                                    log.logInfo.Count.ToString()));
+                                    log.logInfo.Count));
 
             }
             else
@@ -204,7 +204,7 @@ namespace MelbeTix
                     ItemSet items = vcserver.GetItems(item.SourceServerPath + @"\*.txt");
                     foreach (Item fileitem in items.Items)
                     {
-                        strfileName = vcexplorer.Workspace.GetLocalItemForServerItem(fileitem.ServerItem).ToString();
+                        strfileName = vcexplorer.Workspace.GetLocalItemForServerItem(fileitem.ServerItem);
                         GetOneFile(strfileName, log, regFileName);
                     }
                 }
@@ -222,7 +222,7 @@ namespace MelbeTix
 
             if (log.logError.Count == 0)
             {
-                MessageBox.Show(string.Format("{0} objects were imported from NAV successfully.", log.logInfo.Count.ToString()));
+                MessageBox.Show(string.Format("{0} objects were imported from NAV successfully.", log.logInfo.Count));
                 
             }
             else
@@ -331,8 +331,7 @@ namespace MelbeTix
 
             foreach (VersionControlExplorerItem item in vcexplorer.SelectedItems)
             {
-                string lowerString = null;
-                lowerString = item.SourceServerPath.ToLower();
+                string lowerString = item.SourceServerPath.ToLower();
 
                 if ((lowerString.EndsWith(".txt")) || item.IsFolder)
                     blnShow = true;
